@@ -58,7 +58,9 @@ namespace CalvoVan {
                         float margin = (float)(capturedConfig.MarginMm / 25.4 * 72);
                         float x = margin;
                         float y = margin;
-                        float width = e.PageBounds.Width - 2 * margin;
+                        // PageBounds stays in hundredths of an inch whatever PageUnit says, so
+                        // its width becomes points too.
+                        float width = e.PageBounds.Width * 72f / 100 - 2 * margin;
 
                         // Resolve font - use name, fallback to Chinese
                         string fontName = "Arial";
