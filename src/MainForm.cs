@@ -656,10 +656,14 @@ namespace CalvoVan
                     config.TitleSizePt = Convert.ToInt32(d["title_size_pt"]);
                     numTitleSize.Value = config.TitleSizePt;
                 }
-                // The weight is stored in config only. The weight combo is not moved to match it
-                // here.
+                // The weight combo is moved to the saved weight, so the next save keeps it; a
+                // weight the combo does not list leaves it as it is.
                 if (d.ContainsKey("font_weight"))
+                {
                     config.FontWeight = Convert.ToInt32(d["font_weight"]);
+                    int wi = Array.IndexOf(new int[] { 400, 500, 700, 900 }, config.FontWeight);
+                    if (wi >= 0) cmbFontWeight.SelectedIndex = wi;
+                }
                 for (int i = 0; i < cmbPrinter.Items.Count; i++)
                 {
                     var pi = cmbPrinter.Items[i] as PrinterItem;

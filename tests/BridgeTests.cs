@@ -86,6 +86,7 @@ namespace CalvoVan.Tests {
             Ui(() => {
                 All<NumericUpDown>(form).First().Value = 60;
                 All<ComboBox>(form).First().SelectedIndex = 1;
+                All<ComboBox>(form).Last().SelectedIndex = 0;
             });
             Click("保存配置");
             Assert.Equal("配置已保存", Notification());
@@ -95,6 +96,7 @@ namespace CalvoVan.Tests {
             Start();
             Assert.Equal(60, Ui(() => All<NumericUpDown>(form).First().Value));
             Assert.Equal("B21  [标签]", Ui(() => All<ComboBox>(form).First().Text));
+            Assert.Equal("常规 (400)", Ui(() => All<ComboBox>(form).Last().Text));
         }
 
         [Fact]
