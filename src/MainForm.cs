@@ -445,22 +445,25 @@ namespace CalvoVan
                 return;
             }
 
+            // The page is built from the controls here on the UI thread; only printing runs on
+            // the background thread.
+            var lines = new System.Collections.Generic.List<PrintLine>
+            {
+                new PrintLine { Text = "优选打印桥 - 测试页", SizePt = (float)numTitleSize.Value, Weight = 700, Align = "center" },
+                new PrintLine { Text = "--------------------", SizePt = (float)Math.Max((float)numFontSize.Value - 2, 8), Weight = 400, Align = "center" },
+                new PrintLine { Text = "打印测试成功!", SizePt = (float)numFontSize.Value, Weight = 700, Align = "center" },
+                new PrintLine { Text = "打印机: " + sel.Name, SizePt = (float)numFontSize.Value, Weight = 400, Align = "left" },
+                new PrintLine { Text = "纸张: " + numWidth.Value + "x" + numHeight.Value + "mm", SizePt = (float)numFontSize.Value, Weight = 400, Align = "left" },
+                new PrintLine { Text = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), SizePt = (float)numFontSize.Value, Weight = 400, Align = "center" }
+            };
+            var cfg = GetCurrentConfig();
+            cfg.PrinterName = sel.Name;
+
             // 系统打印 — 分离后台线程
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 try
                 {
-                    var lines = new System.Collections.Generic.List<PrintLine>
-                    {
-                        new PrintLine { Text = "优选打印桥 - 测试页", SizePt = (float)numTitleSize.Value, Weight = 700, Align = "center" },
-                        new PrintLine { Text = "--------------------", SizePt = (float)Math.Max((float)numFontSize.Value - 2, 8), Weight = 400, Align = "center" },
-                        new PrintLine { Text = "打印测试成功!", SizePt = (float)numFontSize.Value, Weight = 700, Align = "center" },
-                        new PrintLine { Text = "打印机: " + sel.Name, SizePt = (float)numFontSize.Value, Weight = 400, Align = "left" },
-                        new PrintLine { Text = "纸张: " + numWidth.Value + "x" + numHeight.Value + "mm", SizePt = (float)numFontSize.Value, Weight = 400, Align = "left" },
-                        new PrintLine { Text = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), SizePt = (float)numFontSize.Value, Weight = 400, Align = "center" }
-                    };
-                    var cfg = GetCurrentConfig();
-                    cfg.PrinterName = sel.Name;
                     PrintEngine.Print(lines, cfg);
 
                     // 在UI线程更新界面
