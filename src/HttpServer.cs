@@ -49,6 +49,10 @@ namespace CalvoVan {
                     }
                 } catch (Exception ex) {
                     Console.WriteLine("[Server] " + ex.Message);
+                    // The failed listener is closed so it gives up its prefixes before the next
+                    // one is made.
+                    try { listener?.Close(); }
+                    catch { }
                     Thread.Sleep(1000);
                 }
             }
