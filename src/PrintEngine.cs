@@ -29,12 +29,13 @@ namespace CalvoVan {
         /// </summary>
         public static void Print(List<PrintLine> lines, PrintConfig config) {
             lock (printLock) {
+                PrintDocument doc = null;
                 try {
                     string printerName = config.PrinterName;
                     if (string.IsNullOrEmpty(printerName))
                         printerName = GetDefaultPrinter();
 
-                    PrintDocument doc = new PrintDocument();
+                    doc = new PrintDocument();
                     doc.PrinterSettings.PrinterName = printerName;
 
                     // Millimetres become hundredths of an inch, the unit PaperSize takes; a 50 mm
@@ -107,9 +108,10 @@ namespace CalvoVan {
                     };
 
                     doc.Print();
-                    doc.Dispose();
                 } catch (Exception ex) {
                     Console.WriteLine("[Print] Error: " + ex.Message);
+                } finally {
+                    doc?.Dispose();
                 }
             }
         }
