@@ -23,6 +23,9 @@ namespace CalvoVan
         private NotifyIcon trayIcon;
         private const int PORT = 9527;
         private bool isMinimized = false;
+        // The weights in the same order as the weight combo items: index 0..3 maps to
+        // 400/500/700/900, and the default index 2 gives 700.
+        private static readonly int[] FontWeights = { 400, 500, 700, 900 };
 
         /// <summary>
         /// Order matters: the saved settings are read before the printer list is built, so
@@ -577,12 +580,10 @@ namespace CalvoVan
                 MarginMm = 3,
                 Orientation = "landscape",
             };
-            // This array must stay in the same order as the weight combo items: index 0..3 maps to
-            // 400/500/700/900, and the default index 2 gives 700. If no item is selected, the 700
-            // set above is kept.
-            int[] weights = new int[] { 400, 500, 700, 900 };
-            if (cmbFontWeight.SelectedIndex >= 0 && cmbFontWeight.SelectedIndex < weights.Length)
-                cfg.FontWeight = weights[cmbFontWeight.SelectedIndex];
+            // The selected item's weight from FontWeights. If no item is selected, the 700 set
+            // above is kept.
+            if (cmbFontWeight.SelectedIndex >= 0 && cmbFontWeight.SelectedIndex < FontWeights.Length)
+                cfg.FontWeight = FontWeights[cmbFontWeight.SelectedIndex];
             return cfg;
         }
 
@@ -664,7 +665,7 @@ namespace CalvoVan
                 if (d.ContainsKey("font_weight"))
                 {
                     config.FontWeight = Convert.ToInt32(d["font_weight"]);
-                    int wi = Array.IndexOf(new int[] { 400, 500, 700, 900 }, config.FontWeight);
+                    int wi = Array.IndexOf(FontWeights, config.FontWeight);
                     if (wi >= 0) cmbFontWeight.SelectedIndex = wi;
                 }
                 for (int i = 0; i < cmbPrinter.Items.Count; i++)
