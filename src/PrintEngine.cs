@@ -46,9 +46,6 @@ namespace CalvoVan {
                     // Any value other than "portrait", including null, prints landscape.
                     doc.DefaultPageSettings.Landscape = (config.Orientation != "portrait");
 
-                    List<PrintLine> capturedLines = lines;
-                    PrintConfig capturedConfig = config;
-
                     doc.PrintPage += (sender, e) => {
                         Graphics g = e.Graphics;
                         g.PageUnit = GraphicsUnit.Point;
@@ -56,7 +53,7 @@ namespace CalvoVan {
 
                         // With PageUnit set to Point, millimetres become points; a 2 mm margin is
                         // 2 / 25.4 * 72 ≈ 5.67 pt.
-                        float margin = (float)(capturedConfig.MarginMm / 25.4 * 72);
+                        float margin = (float)(config.MarginMm / 25.4 * 72);
                         float x = margin;
                         float y = margin;
                         // PageBounds stays in hundredths of an inch whatever PageUnit says, so
@@ -68,7 +65,7 @@ namespace CalvoVan {
                         // Font creation substitutes another family when a name is not installed,
                         // so a candidate is kept only if the created font reports that same name.
                         // The first match wins, and "Arial" is used if none matches.
-                        string[] fonts = { capturedConfig.FontName, "SimHei", "Microsoft YaHei", "SimSun", "Arial" };
+                        string[] fonts = { config.FontName, "SimHei", "Microsoft YaHei", "SimSun", "Arial" };
                         foreach (string fn in fonts) {
                             try {
                                 using (Font testFont = new Font(fn, 10, GraphicsUnit.Point)) {
@@ -77,7 +74,7 @@ namespace CalvoVan {
                             } catch { }
                         }
 
-                        foreach (PrintLine line in capturedLines) {
+                        foreach (PrintLine line in lines) {
                             // Blank or whitespace-only lines still advance by half their size, so
                             // empty rows keep vertical spacing.
                             if (string.IsNullOrEmpty(line.Text) || line.Text.Trim() == "") {
