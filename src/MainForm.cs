@@ -453,7 +453,7 @@ namespace CalvoVan
             var lines = new System.Collections.Generic.List<PrintLine>
             {
                 new PrintLine { Text = "优选打印桥 - 测试页", SizePt = (float)numTitleSize.Value, Weight = 700, Align = "center" },
-                new PrintLine { Text = "--------------------", SizePt = (float)Math.Max((float)numFontSize.Value - 2, 8), Weight = 400, Align = "center" },
+                new PrintLine { Text = "--------------------", SizePt = Math.Max((float)numFontSize.Value - 2, 8), Weight = 400, Align = "center" },
                 new PrintLine { Text = "打印测试成功!", SizePt = (float)numFontSize.Value, Weight = 700, Align = "center" },
                 new PrintLine { Text = "打印机: " + sel.Name, SizePt = (float)numFontSize.Value, Weight = 400, Align = "left" },
                 new PrintLine { Text = "纸张: " + numWidth.Value + "x" + numHeight.Value + "mm", SizePt = (float)numFontSize.Value, Weight = 400, Align = "left" },
