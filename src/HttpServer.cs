@@ -15,8 +15,8 @@ namespace CalvoVan {
         private MainForm mainFormRef;
         private Thread serverThread;
 
-        public HttpServer(int p, PrintConfig cfg) {
-            this.port = p;
+        public HttpServer(int port, PrintConfig cfg) {
+            this.port = port;
             this.config = cfg;
         }
 
