@@ -54,11 +54,11 @@ namespace CalvoVan
             Font = new Font("Microsoft YaHei UI", 9);
 
             int y = 15;
-            int x1 = 15, x2 = 90, cw = 115, dw = 270;
+            int x1 = 15, labelWidth = 90, fieldX = 115, fieldWidth = 270;
             int rh = 32;
 
             // ===== 标题行 =====
-            Label lbl = new Label
+            Label lblTitle = new Label
             {
                 Text = "优选打印桥",
                 Font = new Font("Microsoft YaHei UI", 14, FontStyle.Bold),
@@ -66,8 +66,8 @@ namespace CalvoVan
                 Location = new Point(x1, y),
                 AutoSize = true
             };
-            Controls.Add(lbl);
-            Label ver = new Label
+            Controls.Add(lblTitle);
+            Label lblVersion = new Label
             {
                 Text = "v4.2.7",
                 Font = new Font("Microsoft YaHei UI", 9),
@@ -75,7 +75,7 @@ namespace CalvoVan
                 Location = new Point(x1 + 115, y + 6),
                 AutoSize = true
             };
-            Controls.Add(ver);
+            Controls.Add(lblVersion);
             y += 40;
 
             // ===== 分隔线 =====
@@ -122,14 +122,14 @@ namespace CalvoVan
             {
                 Text = "打印机:",
                 Location = new Point(x1, y + 4),
-                Size = new Size(x2, 24),
+                Size = new Size(labelWidth, 24),
                 TextAlign = ContentAlignment.MiddleLeft
             };
             Controls.Add(lblPrt);
             cmbPrinter = new ComboBox
             {
-                Location = new Point(cw, y),
-                Size = new Size(dw - 70, 28),
+                Location = new Point(fieldX, y),
+                Size = new Size(fieldWidth - 70, 28),
                 DropDownStyle = ComboBoxStyle.DropDownList
             };
             // The channel label follows every selection change, including the ones made in code by
@@ -139,7 +139,7 @@ namespace CalvoVan
             btnRefresh = new Button
             {
                 Text = "刷新",
-                Location = new Point(cw + dw - 65, y),
+                Location = new Point(fieldX + fieldWidth - 65, y),
                 Size = new Size(60, 28),
                 FlatStyle = FlatStyle.Flat,
                 BackColor = Color.FromArgb(0xF0, 0xF0, 0xF0),
@@ -156,8 +156,8 @@ namespace CalvoVan
                 Text = "",
                 Font = new Font("Microsoft YaHei UI", 8),
                 ForeColor = Color.Gray,
-                Location = new Point(cw, y),
-                Size = new Size(dw, 20)
+                Location = new Point(fieldX, y),
+                Size = new Size(fieldWidth, 20)
             };
             Controls.Add(lblChannel);
             y += 24;
@@ -167,13 +167,13 @@ namespace CalvoVan
             {
                 Text = "纸张尺寸(mm):",
                 Location = new Point(x1, y + 4),
-                Size = new Size(x2, 24),
+                Size = new Size(labelWidth, 24),
                 TextAlign = ContentAlignment.MiddleLeft
             };
             Controls.Add(lblSize);
             numWidth = new NumericUpDown
             {
-                Location = new Point(cw, y),
+                Location = new Point(fieldX, y),
                 Size = new Size(60, 28),
                 Minimum = 20, Maximum = 200, Value = 70
             };
@@ -181,14 +181,14 @@ namespace CalvoVan
             Label lblX = new Label
             {
                 Text = "×",
-                Location = new Point(cw + 65, y + 4),
+                Location = new Point(fieldX + 65, y + 4),
                 Size = new Size(20, 24),
                 TextAlign = ContentAlignment.MiddleCenter
             };
             Controls.Add(lblX);
             numHeight = new NumericUpDown
             {
-                Location = new Point(cw + 85, y),
+                Location = new Point(fieldX + 85, y),
                 Size = new Size(60, 28),
                 Minimum = 20, Maximum = 200, Value = 50
             };
@@ -200,13 +200,13 @@ namespace CalvoVan
             {
                 Text = "正文字号:",
                 Location = new Point(x1, y + 4),
-                Size = new Size(x2, 24),
+                Size = new Size(labelWidth, 24),
                 TextAlign = ContentAlignment.MiddleLeft
             };
             Controls.Add(lblFs);
             numFontSize = new NumericUpDown
             {
-                Location = new Point(cw, y),
+                Location = new Point(fieldX, y),
                 Size = new Size(60, 28),
                 Minimum = 6, Maximum = 36, Value = 12
             };
@@ -214,14 +214,14 @@ namespace CalvoVan
             Label lblTs = new Label
             {
                 Text = "标题字号:",
-                Location = new Point(cw + 85, y + 4),
+                Location = new Point(fieldX + 85, y + 4),
                 Size = new Size(70, 24),
                 TextAlign = ContentAlignment.MiddleLeft
             };
             Controls.Add(lblTs);
             numTitleSize = new NumericUpDown
             {
-                Location = new Point(cw + 160, y),
+                Location = new Point(fieldX + 160, y),
                 Size = new Size(60, 28),
                 Minimum = 6, Maximum = 36, Value = 16
             };
@@ -233,13 +233,13 @@ namespace CalvoVan
             {
                 Text = "字重:",
                 Location = new Point(x1, y + 4),
-                Size = new Size(x2, 24),
+                Size = new Size(labelWidth, 24),
                 TextAlign = ContentAlignment.MiddleLeft
             };
             Controls.Add(lblFw);
             cmbFontWeight = new ComboBox
             {
-                Location = new Point(cw, y),
+                Location = new Point(fieldX, y),
                 Size = new Size(120, 28),
                 DropDownStyle = ComboBoxStyle.DropDownList
             };
